@@ -49,6 +49,7 @@ public class LevelController : MonoBehaviour
     private Transform carTransform;
     private float ourTime;
     private float prevourTime;
+    private int sceneTargetTime;
 
     bool isStartedTrack;
     int coinsAmountOnLevel;
@@ -64,6 +65,7 @@ public class LevelController : MonoBehaviour
         lastGoodPositions = new Queue<Vector3>();
         prevourTime = ourTime = 0;
         coinsOnLevel = new List<Transform>();
+        sceneTargetTime = ThisLevelTrack.TargetTime;
         // The dispatcher routes events by string name, so these names must match the senders
         // exactly.
         MessageDispatcher.AddListener("OnCoinPickUp", OnCoinPickUp, true);
@@ -140,10 +142,12 @@ public class LevelController : MonoBehaviour
         SetPlayerCarStartPosition(tracksOnLevel[tracksOnLevel.Count - 1].track.points[0].worldPosition+new Vector3(0,5,0), tracksOnLevel[tracksOnLevel.Count - 1].track.GetTrackDirection(0));
         coinsOnLevel.Clear();
         this.coinsAmountOnLevel = 0;
+        ThisLevelTrack.TargetTime = sceneTargetTime;
         foreach (var track in tracksOnLevel)
         {
             ProcessTrackWithCoins(track);
         }
+        prevourTime = Time.fixedTime;
         isStartedTrack = true;
     }
     /// <summary>
@@ -160,6 +164,7 @@ public class LevelController : MonoBehaviour
         }
         coinsOnLevel.Clear();
         this.coinsAmountOnLevel = 0;
+        ThisLevelTrack.TargetTime = sceneTargetTime;
 
         TrackBuildR track = null;
         foreach (var item in ThisLevelXMLTracks)
@@ -221,6 +226,7 @@ public class LevelController : MonoBehaviour
         ThisLevelPlayerCar.playerCar.gameObject.SetActive(true);
 
         ThisLevelPlayerCar.playerCarCamera.enabled = true;
+        prevourTime = Time.fixedTime;
         isStartedTrack = true;
     }
     /// <summary>
@@ -315,8 +321,8 @@ public class LevelController : MonoBehaviour
                 }
             }
         }
-        // TargetTime keeps growing with every processed track, including on restart, since it is
-        // never reset here.
+        // Each track adds its own time; the level's tracks are processed from the scene's TargetTime
+        // again on every start and restart.
         ThisLevelTrack.TargetTime += Mathf.FloorToInt(ThisLevelTrack.TargetTimeStepPerLength * track.track.trackLength);
     }
 
@@ -396,10 +402,22 @@ public class LevelController : MonoBehaviour
         // Peek takes the oldest stored position, up to 21 grounded steps back, not the latest one.
         Vector3 lastGoodPos = lastGoodPositions.Peek();
         Debug.Log(lastGoodPos);
-        // The heading comes from the template track, not from the generated ones.
-        var distance = ThisLevelTrack.LevelTrack.track.GetNearestPoint(lastGoodPos);
+        // The heading comes from the generated track nearest to the stored position.
+        TrackBuildR nearestTrack = null;
+        float nearestDistance = float.MaxValue, distance = 0;
+        foreach (var track in tracksOnLevel)
+        {
+            var trackPoint = track.track.GetNearestPoint(lastGoodPos);
+            var trackDistance = Vector3.Distance(track.transform.position + track.track.GetTrackPosition(trackPoint), lastGoodPos);
+            if (trackDistance < nearestDistance)
+            {
+                nearestTrack = track;
+                nearestDistance = trackDistance;
+                distance = trackPoint;
+            }
+        }
         Debug.Log(distance);
-        SetPlayerCarStartPosition(lastGoodPos + Vector3.up, ThisLevelTrack.LevelTrack.track.GetTrackDirection(distance));
+        SetPlayerCarStartPosition(lastGoodPos + Vector3.up, nearestTrack.track.GetTrackDirection(distance));
     }
     void OnLevelStart(IMessage rMessage)
     {

@@ -126,8 +126,9 @@ public class PlayerController : MonoBehaviour
             levelTimeSec[level - 1 ] = currentTimeInSeconds;
             levelStars[level - 1] = currentStars;
             #region unlock next level
-            // Setting index `level` (the next level) to 0 unlocks it, unless it is the last one.
-            if (level < levelPoints.Count)
+            // Setting index `level` (the next level) to 0 unlocks it, unless it is the last one or
+            // is unlocked already.
+            if (level < levelPoints.Count && levelStars[level] == -1)
             {
                 levelPoints[level] = 0;
                 levelTimeSec[level] = 0;
@@ -142,6 +143,8 @@ public class PlayerController : MonoBehaviour
     void ClearScore()
     {
         currentPoints = currentStars = currentTimeInSeconds = 0;
+        ProcessPoints(0);
+        ProcessTime(0);
     }
     void ReturnStars()
     {
