@@ -444,6 +444,6 @@ public class LevelController : MonoBehaviour
     }
     void OnMusicUpdate(IMessage rMessage)
     {
-
+        GetComponent<AudioSource>().mute = !(bool)rMessage.Data;
     }
 }

@@ -276,9 +276,9 @@ public class UIController : MonoBehaviour
     void OnSoundUpdateUI(IMessage rMessage)
     {
         Debug.Log("OnSoundUpdateUI" + rMessage.Data.ToString());
-        // The toggle shows the inverse of the bool sent. Data that is not a bool makes the
-        // unboxing cast throw.
-        FindWindowByTag(WINDOWTYPE.SIDEMENU).SpecificUIElements[0].GetComponent<UIToggle>().value = !(bool)rMessage.Data;
+        // The toggle shows the saved bool sent. Data that is not a bool makes the unboxing cast
+        // throw.
+        FindWindowByTag(WINDOWTYPE.SIDEMENU).SpecificUIElements[0].GetComponent<UIToggle>().value = (bool)rMessage.Data;
     }
     #endregion
 
