@@ -1,6 +1,7 @@
 // The start program: does the engine's part. It starts the game, then reads commands from standard input, one a
 // line, turns each into the click, pickup or collision a player would cause, and prints the screen after it.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
@@ -73,7 +74,7 @@ public partial class Game
     /// <summary>Clicks level button N: one whose collider is off takes no click; else its toggle flips.</summary>
     string ChooseLevel(string number)
     {
-        Transform button = Enumerable.Range(0, LevelGrid.childCount).Select(LevelGrid.GetChild).FirstOrDefault(b => b.gameObject.name == number);
+        Transform button = LevelButtons.FirstOrDefault(b => b.gameObject.name == number);
         if (button == null || !Visible(button))
             return "no level button " + number + " on the screen";
         if (!button.GetComponent<BoxCollider2D>().enabled)
@@ -92,6 +93,10 @@ public partial class Game
         toggle.value = !toggle.value;
         return null;
     }
+
+    IEnumerable<Transform> LevelButtons => Enumerable.Range(0, LevelGrid.childCount).Select(LevelGrid.GetChild);
+
+    UIController.WindowElement FindWindow(UIController.WINDOWTYPE type) => UI.WindowElements.First(w => w.WindowType == type);
 
     RCCCarControllerV2 Car => Level.ThisLevelPlayerCar.playerCar;
 
@@ -128,15 +133,15 @@ public partial class Game
     {
         var screen = new StringBuilder();
         screen.AppendLine("windows: " + string.Join(" ", UI.WindowElements.Where(w => Visible(w.WindowTransform)).Select(w => w.WindowType)));
-        UIController.WindowElement levelMenu = UI.WindowElements[3], levelDone = UI.WindowElements[4];
+        UIController.WindowElement levelMenu = FindWindow(UIController.WINDOWTYPE.LEVELMENU), levelDone = FindWindow(UIController.WINDOWTYPE.LEVELDONEMENU);
         if (Visible(levelMenu.WindowTransform))
         {
-            var buttons = Enumerable.Range(0, LevelGrid.childCount).Select(LevelGrid.GetChild).Select(b =>
+            var buttons = LevelButtons.Select(b =>
                 b.GetChild(b.childCount - 1).GetComponent<UILabel>().text + (b.GetChild(0).gameObject.activeSelf ? " locked" : " open")
                 + new string('*', Enumerable.Range(3, 3).Count(i => b.GetChild(i).gameObject.activeSelf && b.GetChild(i).GetComponent<UISprite>().spriteName == "star_menu1")));
             screen.AppendLine("levels: " + string.Join(", ", buttons) + "; play " + (levelMenu.SpecificUIElements[1].GetComponent<UIButton>().isEnabled ? "enabled" : "disabled"));
         }
-        if (Visible(UI.WindowElements[5].WindowTransform))
+        if (Visible(FindWindow(UIController.WINDOWTYPE.HUD).WindowTransform))
             screen.AppendLine($"hud: time {UI.HUDElementsObject.HUDLabelTime.text}, score {UI.HUDElementsObject.HUDLabelScore.text}, target {UI.HUDElementsObject.TargetLabel.text}");
         if (Visible(levelDone.WindowTransform))
             screen.AppendLine($"level done: score {levelDone.SpecificUIElements[0].GetComponent<UILabel>().text}, time {levelDone.SpecificUIElements[1].GetComponent<UILabel>().text}, stars "
