@@ -141,6 +141,7 @@ public class LevelController : MonoBehaviour
         // Assumes tracksOnLevel has at least one track; an empty list throws here.
         SetPlayerCarStartPosition(tracksOnLevel[tracksOnLevel.Count - 1].track.points[0].worldPosition+new Vector3(0,5,0), tracksOnLevel[tracksOnLevel.Count - 1].track.GetTrackDirection(0));
         coinsOnLevel.Clear();
+        lastGoodPositions.Clear();
         this.coinsAmountOnLevel = 0;
         ThisLevelTrack.TargetTime = sceneTargetTime;
         foreach (var track in tracksOnLevel)
@@ -163,6 +164,7 @@ public class LevelController : MonoBehaviour
             tracksOnLevel.Clear();
         }
         coinsOnLevel.Clear();
+        lastGoodPositions.Clear();
         this.coinsAmountOnLevel = 0;
         ThisLevelTrack.TargetTime = sceneTargetTime;
 

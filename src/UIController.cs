@@ -493,7 +493,7 @@ public class UIController : MonoBehaviour
                     tw.onFinished.Clear();
 
                 tw.method = UITweener.Method.EaseInOut;
-				if(type != UIController.WINDOWTYPE.HUD || type !=UIController.WINDOWTYPE.SIDEMENU || type !=UIController.WINDOWTYPE.LOADING )
+				if(type != UIController.WINDOWTYPE.HUD && type !=UIController.WINDOWTYPE.SIDEMENU && type !=UIController.WINDOWTYPE.LOADING )
                 	currentWindow = window;
 
                 // The level menu asks for fresh star data on every show or hide.
@@ -518,10 +518,10 @@ public class UIController : MonoBehaviour
             TweenScale currTween = TweenScale.Begin(currentWindow.WindowTransform.gameObject, WindowsOptions.windowHideTime, Vector3.zero);
             currTween.AddOnFinished(delegate
                 {
-                    currentWindow.WindowTransform.gameObject.SetActive(false);
-                    currentWindow = null;
+                    currTween.gameObject.SetActive(false);
+                    currTween.onFinished.Clear();
                 });
-            currTween.onFinished.Clear();
+            currentWindow = null;
         }
     }
 
