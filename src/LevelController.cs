@@ -175,7 +175,7 @@ public class LevelController : MonoBehaviour
             {
                 foreach (var track_item in item.LevelTrack)
                 {
-                    track = Instantiate(ThisLevelTrack.LevelTrack) as TrackBuildR;
+                    track = Instantiate(ThisLevelTrack.LevelTrack);
                     track.FromXML(string.Empty, track_item.text);
                     track.track.includeColliderRoof = false;
                     // Removing the roof and walls lets the car leave the track so the
@@ -261,7 +261,7 @@ public class LevelController : MonoBehaviour
                 //check for track left
                 if (Physics.Raycast(spawnPosition, Vector3.left, 4, 1 << LayerMask.NameToLayer("Track")))
                 {
-                    coin = Instantiate(ThisLevelTrack.PrizePrefab, spawnPosition + new Vector3(0, -1.25f, 0), ThisLevelTrack.PrizePrefab.rotation) as Transform;
+                    coin = Instantiate(ThisLevelTrack.PrizePrefab, spawnPosition + new Vector3(0, -1.25f, 0), ThisLevelTrack.PrizePrefab.rotation);
                     coin.gameObject.name = "coin_LeftDown" + spawnPosition.ToString();
                     coinsAmountOnLevel++;
                     coinsOnLevel.Add(coin);
@@ -271,7 +271,7 @@ public class LevelController : MonoBehaviour
                 //check for track right
                 else if (Physics.Raycast(spawnPosition, Vector3.right, 4, 1 << LayerMask.NameToLayer("Track")))
                 {
-                    coin = Instantiate(ThisLevelTrack.PrizePrefab, spawnPosition + new Vector3(0, -1.25f, 0), ThisLevelTrack.PrizePrefab.rotation) as Transform;
+                    coin = Instantiate(ThisLevelTrack.PrizePrefab, spawnPosition + new Vector3(0, -1.25f, 0), ThisLevelTrack.PrizePrefab.rotation);
                     coin.gameObject.name = "coin_RightDown" + spawnPosition.ToString();
                     coinsAmountOnLevel++;
                     coinsOnLevel.Add(coin);
@@ -280,7 +280,7 @@ public class LevelController : MonoBehaviour
                 else
                 {
                     //default coin spawn
-                    coin = Instantiate(ThisLevelTrack.PrizePrefab, spawnPosition + new Vector3(0, .75f, 0), ThisLevelTrack.PrizePrefab.rotation) as Transform;
+                    coin = Instantiate(ThisLevelTrack.PrizePrefab, spawnPosition + new Vector3(0, .75f, 0), ThisLevelTrack.PrizePrefab.rotation);
                     coin.gameObject.name = "coin_" + spawnPosition.ToString();
                     coinsAmountOnLevel++;
                     coinsOnLevel.Add(coin);
@@ -291,7 +291,7 @@ public class LevelController : MonoBehaviour
                 //check for track left
                 if (Physics.Raycast(spawnPosition, Vector3.left, 4, 1 << LayerMask.NameToLayer("Track")))
                 {
-                    Transform coin = Instantiate(ThisLevelTrack.PrizePrefab, spawnPosition + new Vector3(-5, 0, 0), ThisLevelTrack.PrizePrefab.rotation) as Transform;
+                    Transform coin = Instantiate(ThisLevelTrack.PrizePrefab, spawnPosition + new Vector3(-5, 0, 0), ThisLevelTrack.PrizePrefab.rotation);
                     coin.gameObject.name = "coin_Left" + spawnPosition.ToString();
                     coinsAmountOnLevel++;
                     coinsOnLevel.Add(coin);
@@ -299,7 +299,7 @@ public class LevelController : MonoBehaviour
                 //check for track right
                 else if (Physics.Raycast(spawnPosition, Vector3.right, 4, 1 << LayerMask.NameToLayer("Track")))
                 {
-                    Transform coin = Instantiate(ThisLevelTrack.PrizePrefab, spawnPosition + new Vector3(5, 0, 0), ThisLevelTrack.PrizePrefab.rotation) as Transform;
+                    Transform coin = Instantiate(ThisLevelTrack.PrizePrefab, spawnPosition + new Vector3(5, 0, 0), ThisLevelTrack.PrizePrefab.rotation);
                     coin.gameObject.name = "coin_Right" + spawnPosition.ToString();
                     coinsAmountOnLevel++;
                     coinsOnLevel.Add(coin);
@@ -309,7 +309,7 @@ public class LevelController : MonoBehaviour
                     !Physics.Raycast(spawnPosition, Vector3.left, 4, 1 << LayerMask.NameToLayer("Track")) &&
                     !Physics.Raycast(spawnPosition, Vector3.right, 4, 1 << LayerMask.NameToLayer("Track")))
                 {
-                    Transform coin = Instantiate(ThisLevelTrack.PrizePrefab, spawnPosition + new Vector3(0, -2, 0), ThisLevelTrack.PrizePrefab.rotation) as Transform;
+                    Transform coin = Instantiate(ThisLevelTrack.PrizePrefab, spawnPosition + new Vector3(0, -2, 0), ThisLevelTrack.PrizePrefab.rotation);
                     coin.gameObject.name = "coin_UP" + spawnPosition.ToString();
                     coin.GetComponent<SphereCollider>().radius *= 2;
                     coinsAmountOnLevel++;
@@ -318,7 +318,7 @@ public class LevelController : MonoBehaviour
                 else
                 {
                     spawnPosition += new Vector3((Random.Range(-.65f, .65f) * 10), 0, 0);
-                    coinsOnLevel.Add(Instantiate(ThisLevelTrack.PrizePrefab, spawnPosition, ThisLevelTrack.PrizePrefab.rotation) as Transform);
+                    coinsOnLevel.Add(Instantiate(ThisLevelTrack.PrizePrefab, spawnPosition, ThisLevelTrack.PrizePrefab.rotation));
                     coinsAmountOnLevel++;
                 }
             }

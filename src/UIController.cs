@@ -208,7 +208,7 @@ public class UIController : MonoBehaviour
        // OnButtonClick_Choiselevel parses these names with int.Parse, so they must stay numeric.
        for (int i = 1; i < 10; i++)
        {
-            Transform child2 =(Transform) Instantiate(child);
+            Transform child2 = Instantiate(child);
             child2.parent = currWindow.SpecificUIElements[0];
             child2.position = Vector3.zero;
             child2.localScale = Vector3.one;
