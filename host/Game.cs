@@ -108,7 +108,7 @@ public partial class Game
         coin.AddComponent<CoinController>().points = 100;
         coin.AddComponent<SphereCollider>();
         Level.ThisLevelTrack = new LevelController.TrackContainer { LevelTrack = template, PrizePrefab = coin.transform, TargetTime = 5 };
-        Level.ThisLevelXMLTracks = Enumerable.Range(1, 10).Select(LevelTracks).ToArray();
+        Level.ThisLevelXMLTracks = Enumerable.Range(1, PlayerController.LEVELAMOUNTACTIVE).Select(LevelTracks).ToArray();
 
         GameObject car = Child(root, "Car", false);
         RCCCarControllerV2 carController = car.AddComponent<RCCCarControllerV2>();

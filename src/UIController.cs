@@ -206,7 +206,7 @@ public class UIController : MonoBehaviour
 
        // Clones the first level button nine times, giving ten buttons named "1" to "10".
        // OnButtonClick_Choiselevel parses these names with int.Parse, so they must stay numeric.
-       for (int i = 1; i < 10; i++)
+       for (int i = 1; i < PlayerController.LEVELAMOUNTACTIVE; i++)
        {
             Transform child2 = Instantiate(child);
             child2.parent = currWindow.SpecificUIElements[0];
@@ -399,7 +399,7 @@ public class UIController : MonoBehaviour
         choiseLevel += 1;
         // Ten level buttons exist. Continuing past level 10 returns to the level menu instead of
         // starting a level.
-        if (choiseLevel > 10)
+        if (choiseLevel > PlayerController.LEVELAMOUNTACTIVE)
         {
             OnButtonClick_BackToMenuFromGame();
             return;
