@@ -53,7 +53,7 @@ public class TerrainPrefabController : MonoBehaviour {
                         if (hits.Length == 0)
                         {
                             obj_id = UnityEngine.Random.Range(0, Prefabs.Count);                            
-                            var tree = Instantiate(Prefabs[obj_id], field.GridToWorld(new Vector3(x, 0, z)),
+                            Instantiate(Prefabs[obj_id], field.GridToWorld(new Vector3(x, 0, z)),
                                 Prefabs[obj_id].transform.rotation);
                         }
                     }                        
